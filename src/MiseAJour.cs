@@ -50,7 +50,7 @@ internal static class MiseAJour
         if (m.Taille <= 0 || m.Taille > 50 * 1024 * 1024) { return "taille_invalide"; }
         // Origine : le serveur actif, chemin /bratelor/ uniquement (pas de http://, pas de .., pas de query).
         string full = FullUrl(m, server);
-        string prefix = (server ?? String.Empty).TrimEnd('/') + "/bratelor/";
+        string prefix = (server ?? String.Empty).TrimEnd('/') + "/docface/";
         if (full == null || !full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || full.Contains("..")) { return "url_refusee"; }
         if (Versions.Compare(m.Version, current) <= 0) { return "a_jour"; }
         if (bad != null && bad.Contains(m.Version)) { return "version_ecartee"; }
@@ -60,7 +60,7 @@ internal static class MiseAJour
     internal static string FullUrl(Manifest m, string server)
     {
         if (m == null || String.IsNullOrEmpty(m.Url)) { return null; }
-        return m.Url.StartsWith("/bratelor/", StringComparison.Ordinal)
+        return m.Url.StartsWith("/docface/", StringComparison.Ordinal)
             ? (server ?? String.Empty).TrimEnd('/') + m.Url
             : m.Url;
     }
@@ -83,9 +83,9 @@ internal static class MiseAJour
         if (!String.Equals(sha, m.Sha256, StringComparison.OrdinalIgnoreCase)) { return "sha_different"; }
         string dir = Installation.AppDir(m.Version);
         Directory.CreateDirectory(dir);
-        string part = Path.Combine(dir, "BrateLor.exe.part");
+        string part = Path.Combine(dir, "DocFace.exe.part");
         File.WriteAllBytes(part, exe);
-        string final = Path.Combine(dir, "BrateLor.exe");
+        string final = Path.Combine(dir, "DocFace.exe");
         if (File.Exists(final)) { File.Delete(final); }
         File.Move(part, final); // atomique sur même volume
         File.WriteAllText(Path.Combine(dir, "sha256.txt"), sha);
@@ -144,7 +144,7 @@ internal static class MiseAJour
         {
             string pending = Installation.ReadState("pending.txt");
             if (pending != null && Launcher.VerifyStaged(pending)) { VersionPrete = pending; Etat = "Version " + pending + " prête : elle s’installera au prochain démarrage."; return "deja_prete"; }
-            byte[] body = Download(server.TrimEnd('/') + "/bratelor/stable.json?v=1.0.6", 15000);
+            byte[] body = Download(server.TrimEnd('/') + "/docface/stable.json?v=1.0.6", 15000);
             Manifest m = Manifest.Parse(Encoding.UTF8.GetString(body));
             string decision = Check(m, server, "1.0.6", Launcher.Bad());
             if (decision == "a_jour") { Etat = "BrateLor est à jour."; return decision; }

@@ -4,7 +4,7 @@ internal static class ApercuPosition {
         Fen.Taille = FenetreTaille.Charger();
         BoxForm d = new BoxForm();
         d.ActiverApercu();
-        d.DemoRemplir("M. EXEMPLE Jean", "Portable : 06 12 34 56 78",
+        d.DemoRemplir("06 12 34 56 78", "zone",
             new string[] { "Cataracte", "Glaucome", "DMLA", "Injection intravitréenne", "Chirurgie réfractive", "!Décollement de rétine" });
         return d;
     }

@@ -504,3 +504,182 @@ internal sealed class PortableRead
     public string Wake = "poll";
     public PortableRead() { }
 }
+
+// Lecteur de fond : surveille la zone du portable du medecin connecte et publie
+// chaque lecture (jamais de numero dans les logs ni dans un fichier).
+internal sealed class PortableWatcher
+{
+    public volatile bool Paused;                 // vrai pendant la definition d'une zone
+    public event Action<PortableRead> Lu;        // depuis le thread de fond
+    public event Action ZoneChangee;             // contenu de la zone change (nouveau dossier)
+
+    const int Periode = 700, ApresChangement = 250, Essais = 4, SeuilLibelle = 12;
+
+    readonly object _gate = new object();
+    readonly System.Threading.AutoResetEvent _reveil = new System.Threading.AutoResetEvent(false);
+    string _login; PortableConfig _cfg; int _gen;
+    System.Threading.Thread _thread;
+
+    // Etat du thread de fond (lu et ecrit par lui seul).
+    int _genVue = -1; bool _premier; string _etat;
+    string _empreinte; DateTime _apparu; int _captures, _essais; bool _fini, _ocrVu;
+    readonly Dictionary<string, int> _votes = new Dictionary<string, int>();
+    DateTime _derniereErreur = DateTime.MinValue;
+
+    public void SetConfig(string login, PortableConfig cfg)
+    {
+        lock (_gate) { _login = login; _cfg = cfg; _gen++; }
+        _reveil.Set();
+    }
+
+    public void Start()
+    {
+        lock (_gate)
+        {
+            if (_thread != null && _thread.IsAlive) return;
+            _thread = new System.Threading.Thread(Boucle);
+            _thread.IsBackground = true;
+            _thread.Priority = System.Threading.ThreadPriority.BelowNormal;
+            _thread.Name = "lecteur_portable";
+            _thread.Start();
+        }
+    }
+
+    public void Stop()
+    {
+        System.Threading.Thread t;
+        lock (_gate) { t = _thread; _thread = null; }
+        _reveil.Set();
+        if (t != null) try { t.Join(1500); } catch { }
+    }
+
+    public static Rectangle? ZoneOnScreen(PortableConfig cfg, out string reason)
+    {
+        Rectangle win;
+        return Localiser(cfg, out win, out reason);
+    }
+
+    static Rectangle? Localiser(PortableConfig cfg, out Rectangle win, out string reason)
+    {
+        win = Rectangle.Empty; reason = null;
+        if (cfg == null) { reason = "Aucune zone définie pour ce médecin."; return null; }
+        if (cfg.Mode == "screen") return cfg.Zone;
+        HashSet<uint> pids = new HashSet<uint>();
+        if (!string.IsNullOrEmpty(cfg.ProcName))
+            foreach (Process p in Process.GetProcessesByName(cfg.ProcName)) { try { pids.Add((uint)p.Id); } catch { } p.Dispose(); }
+        WinInfo? best = null; long score = long.MinValue;
+        if (pids.Count > 0)
+            foreach (WinInfo w in WinList.Snapshot(pids, string.IsNullOrEmpty(cfg.WinClass) ? null : cfg.WinClass))
+            {
+                long s = cfg.WinIsMain ? (long)w.Rect.Width * w.Rect.Height
+                    : -(Math.Abs((long)w.Rect.Width - cfg.WinW) + Math.Abs((long)w.Rect.Height - cfg.WinH));
+                if (s > score) { score = s; best = w; }
+            }
+        if (best == null)
+        {
+            reason = "La fenêtre de votre logiciel métier n’est pas visible : affichez-la (non réduite), puis réessayez.";
+            return null;
+        }
+        win = best.Value.Rect;
+        return PortableGeometry.ToScreen(cfg, win, cfg.Zone);
+    }
+
+    void Boucle()
+    {
+        while (true)
+        {
+            lock (_gate) if (!ReferenceEquals(_thread, System.Threading.Thread.CurrentThread)) return;
+            int delai = Periode;
+            try { delai = Cycle(); }
+            catch (Exception ex)
+            {
+                // Une erreur par minute au plus dans le journal ; la boucle continue.
+                if ((DateTime.UtcNow - _derniereErreur).TotalSeconds >= 60)
+                {
+                    _derniereErreur = DateTime.UtcNow;
+                    ErreurGlobale.Journaliser(ex, "lecteur_portable");
+                }
+                delai = 2000;
+            }
+            _reveil.WaitOne(delai);
+        }
+    }
+
+    // Un passage ; renvoie le delai avant le suivant.
+    int Cycle()
+    {
+        if (Paused) return Periode;
+        string login; PortableConfig cfg; int gen;
+        lock (_gate) { login = _login; cfg = _cfg; gen = _gen; }
+        if (gen != _genVue)
+        {
+            // Nouvelle config : la zone sera relue, sans signaler de changement de dossier.
+            _genVue = gen; _premier = true; _etat = null; _empreinte = null;
+            _votes.Clear(); _fini = false;
+        }
+        if (cfg == null) return Periode;
+
+        Rectangle win; string reason;
+        Rectangle? zone = Localiser(cfg, out win, out reason);
+        if (!zone.HasValue) { Etat(login, "zone_hidden", null); return Periode; }
+
+        int dist, moy;
+        using (Bitmap lab = PixelSig.Capture(PortableGeometry.ToScreen(cfg, win, cfg.Label)))
+            dist = PixelSig.Hamming(PixelSig.DHash(lab, out moy), cfg.LabelHash);
+        if (dist > SeuilLibelle) { Etat(login, "label_mismatch", "dist=" + dist); return Periode; }
+        Etat(login, "zone_visible", "dist=" + dist);
+
+        using (Bitmap crop = PixelSig.Capture(zone.Value))
+        {
+            string fp = PixelSig.Fingerprint(crop);
+            if (fp != _empreinte)
+            {
+                bool signaler = !_premier;
+                _premier = false; _empreinte = fp; _apparu = DateTime.UtcNow;
+                _votes.Clear(); _captures = 1; _essais = 0; _fini = false; _ocrVu = false;
+                if (signaler) { Action h = ZoneChangee; if (h != null) h(); }
+                return ApresChangement; // laisser le dessin se terminer, relire ensuite
+            }
+            _captures++;
+            if (_fini || _essais >= Essais) return Periode;
+
+            _essais++;
+            Stopwatch sw = Stopwatch.StartNew();
+            bool ocr, single;
+            string mobile = ZoneOcr.ReadFast(crop, _votes, out ocr, out single);
+            sw.Stop();
+            if (ocr) _ocrVu = true;
+            // Le contenu a-t-il change pendant la lecture ? Alors on ne publie rien.
+            using (Bitmap apres = PixelSig.Capture(zone.Value))
+                if (PixelSig.Fingerprint(apres) != fp) { mobile = null; return ApresChangement; }
+            ZoneStatus.PortOk = mobile != null;
+            ZoneStatus.PortAt = DateTime.Now;
+
+            if (mobile == null && (_essais < Essais || !_ocrVu))
+            {
+                if (_essais >= Essais) PortableLog.Write(login, "read_no_ocr", "attempt=" + _essais);
+                return Periode;
+            }
+            _fini = true;
+            PortableRead r = new PortableRead();
+            r.Mobile = mobile; r.OcrAvailable = _ocrVu; r.Frames = _captures; r.ValidFrame = _captures;
+            r.Disagree = _votes.Count > 1; r.AtUtc = DateTime.UtcNow; r.AppearUtc = _apparu;
+            r.Single = single; r.Attempt = _essais; r.Ms = sw.ElapsedMilliseconds;
+            PortableLog.Write(login, mobile != null ? "read" : "read_none",
+                (mobile != null ? "ok=1 " : string.Empty) + "ms=" + r.Ms + " attempt=" + r.Attempt
+                + " frames=" + r.Frames + " single=" + (single ? "1" : "0") + " disagree=" + (r.Disagree ? "1" : "0"));
+            mobile = null;
+            Action<PortableRead> lu = Lu;
+            if (lu != null) lu(r);
+            return Periode;
+        }
+    }
+
+    // Journalise un evenement d'etat une seule fois par changement d'etat.
+    void Etat(string login, string evt, string details)
+    {
+        if (_etat == evt) return;
+        _etat = evt;
+        PortableLog.Write(login, evt, details);
+    }
+}

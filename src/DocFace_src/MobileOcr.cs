@@ -309,3 +309,28 @@ internal sealed class PortableConfig
     public int WinH;
     public string CreatedLocal = string.Empty;
 }
+
+/// <summary>Numéros de portable français saisis à la main : forme nationale et affichage.</summary>
+internal static class PhoneFr
+{
+    /// <summary>"06xxxxxxxx" ou "07xxxxxxxx" quels que soient les espaces et le préfixe +33 / 0033 / 33 ; sinon null.</summary>
+    public static string NormalizeMobile(string s)
+    {
+        if (string.IsNullOrEmpty(s)) return null;
+        StringBuilder sb = new StringBuilder();
+        foreach (char c in s) if (c >= '0' && c <= '9') sb.Append(c);
+        string d = sb.ToString();
+        if (d.StartsWith("0033")) d = d.Substring(4);
+        else if (d.StartsWith("33") && d.Length > 10) d = d.Substring(2);
+        if (d.Length == 9) d = "0" + d;
+        return d.Length == 10 && (d.StartsWith("06") || d.StartsWith("07")) ? d : null;
+    }
+
+    /// <summary>"06 12 34 56 78".</summary>
+    public static string Display(string s)
+    {
+        string n = NormalizeMobile(s);
+        if (n == null) return s ?? string.Empty;
+        return n.Substring(0, 2) + " " + n.Substring(2, 2) + " " + n.Substring(4, 2) + " " + n.Substring(6, 2) + " " + n.Substring(8, 2);
+    }
+}

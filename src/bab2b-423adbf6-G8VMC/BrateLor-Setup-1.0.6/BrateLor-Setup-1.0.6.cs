@@ -422,7 +422,7 @@ internal sealed class ChoixVideos : Panel
 		_catalogue = new List<VideoInfo>();
 		if (cfg != null && cfg.Catalogue != null)
 		{
-			VideoInfo[] catalogue = cfg.Catalogue;
+			List<VideoInfo> catalogue = cfg.Catalogue;
 			foreach (VideoInfo videoInfo in catalogue)
 			{
 				_catalogue.Add(videoInfo.Clone());

@@ -227,3 +227,35 @@ sealed class PosteConfig
 
     static string A(XmlElement e, string n, string def) { return e.HasAttribute(n) ? e.GetAttribute(n) : def; }
 }
+
+/// <summary>Dossiers du programme : données par utilisateur (configuration, journaux) et exécutable.</summary>
+static class Paths
+{
+    public static string DataOverride;       // tests : dossier de données de remplacement
+
+    public static string DataDir()
+    {
+        string d = DataOverride ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DocFace", "data");
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    public static string ConfigDir() { return Sous("config"); }
+    public static string LogsDir() { return Sous("logs"); }
+
+    static string Sous(string nom)
+    {
+        string d = Path.Combine(DataDir(), nom);
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    public static string ExeDir() { return Path.GetDirectoryName(ExePath()); }
+    public static string ExePath() { return Path.GetFullPath(System.Reflection.Assembly.GetEntryAssembly().Location); }
+
+    /// <summary>Programme installé (version, lanceur ou ancien nom).</summary>
+    public static bool Installed
+    {
+        get { return Installation.IsInstalledApp() || Installation.IsLauncher() || Installation.IsLegacy(); }
+    }
+}

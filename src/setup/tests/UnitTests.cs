@@ -861,7 +861,7 @@ static class UnitTests
             pc.Medecins[0].Login = "tu";
             string url = server.TrimEnd('/') + "/api/poste/boutons?medecin=" + Uri.EscapeDataString(pc.Medecins[0].Id);
             int http; string json, failure;
-            DocFaceClient.Request("GET", url, token, null, out http, out json, out failure);
+            BrateLorClient.Request("GET", url, token, null, out http, out json, out failure);
             T("E2E boutons par id médecin (HTTP 200)", http == 200);
             PosteConfig.Current = null;
             ApiResult st = InstallApi.Call("GET", "poste/abonnement?medecin=" + Uri.EscapeDataString(pc.Medecins[0].Id), token, null);

@@ -83,7 +83,7 @@ internal sealed class SettingsForm : Form
         string[] direct = _choix.Direct();
         string[] etendu = _choix.Etendu();
         BoutonsConfig res = null; string err = null;
-        try { res = DocFaceClient.PutBoutons(_token, _login, direct, etendu); }
+        try { res = BrateLorClient.PutBoutons(_token, _login, direct, etendu); }
         catch (Exception) { err = "Erreur réseau"; }
         if (err != null) { _choix.Msg.Text = err; return; }
         if (res == null || !res.Ok) { _choix.Msg.Text = Messages.ApiError(res != null ? res.Http : 0, res != null ? res.Error : null); return; }
