@@ -58,6 +58,7 @@ internal sealed class BoxForm : Form
         _lblTel.Text = "Portable";
         _lblTel.ForeColor = Style2.Line;
         _lblTel.TextAlign = ContentAlignment.MiddleLeft;
+        _tel.TabStop = false;     // pas de champ sélectionné à l'affichage
         _tel.TextChanged += delegate { if (!_maj) Saisie(_tel.Text); };
         _tel.Leave += delegate { FinSaisie(); };
         _tel.KeyDown += delegate (object s, KeyEventArgs e) { if (e.KeyCode == Keys.Enter) FinSaisie(); };
