@@ -14,11 +14,11 @@ using System.Windows.Forms;
 internal sealed class BoxForm : Form
 {
     const int Largeur = 372, Marge = 10, Ecart = 6, HautTitre = 34, HautChamp = 30, HautBouton = 46, HautBarre = 18, HautEtat = 24;
-    const string NomDemo = "Dr EXEMPLE Jean";
+    const string NomDemo = "Dr EXEMPLE Jean", Invite = "Cliquez sur une vidéo pour l’envoyer au patient.";
 
     public bool Demo;
     public bool ApercuValide;
-    bool _apercu, _ouvert, _badge, _maj, _fin, _lueDepuisTick, _glisse;
+    bool _apercu, _ouvert, _badge, _maj, _fin, _lueDepuisTick, _glisse, _absent;
     Point _prise;
     float _taille;
 
@@ -348,7 +348,7 @@ internal sealed class BoxForm : Form
         _nom = NomDemo;
         Remplir(_direct, titres);
         Placer(string.IsNullOrEmpty(tel) ? string.Empty : PhoneFr.Display(tel), source);
-        Etat("Cliquez sur une vidéo pour l’envoyer au patient.", false);
+        Etat(Invite, false);
         Invalidate();
     }
 
@@ -391,7 +391,7 @@ internal sealed class BoxForm : Form
         }
         for (int i = 0; i < 6; i++) Montrer(_direct[i], c.Direct[i]);
         for (int i = 0; i < 10; i++) Montrer(_etendu[i], c.Etendu[i]);
-        Etat("Cliquez sur une vidéo pour l’envoyer au patient.", false);
+        Etat(Invite, false);
     }
 
     void Etat(string texte, bool erreur)
@@ -508,8 +508,10 @@ internal sealed class BoxForm : Form
         if (!d.OplusOpen)
         {
             Etat(d.ProcAlive ? "Affichez la fenêtre de votre logiciel métier." : "Ouvrez votre logiciel métier.", false);
+            _absent = true;
             return;
         }
+        if (_absent) { _absent = false; Etat(Invite, false); }
         if (!string.IsNullOrEmpty(d.Login)) Login(d.Login);
         else if (_login == null) Etat("Médecin connecté non reconnu : ouvrez votre session.", false);
         if (d.Contexte != null)

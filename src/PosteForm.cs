@@ -214,6 +214,7 @@ internal sealed class PosteForm : Form
         string c = Coins[_coin.SelectedIndex];
         if (c == _cfg.Coin) return;
         _cfg.Coin = c;
+        FenetrePosition.ResetAll();   // le coin choisi l'emporte sur la position enregistrée
         Enregistrer();
     }
 }

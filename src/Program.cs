@@ -28,7 +28,7 @@ internal static class Program
             int exPid;
             if (verb == "--after-exit" && args.Length > 1 && int.TryParse(args[1], out exPid))
             {
-                try { using (var p = Process.GetProcessById(exPid)) p.WaitForExit(20000); } catch { }
+                try { using (var p = Process.GetProcessById(exPid)) for (int i = 0; i < 100 && !p.HasExited; i++) Thread.Sleep(200); } catch { }
             }
             Launcher.Run();
             return 0;
