@@ -548,7 +548,7 @@ internal sealed class BoxForm : Form
             Ui(delegate
             {
                 if (r.Ok) Etat("« " + v.Titre + " » envoyée au " + PhoneFr.Display(tel) + " ✓", false);
-                else Etat(r.Error == "abonnement_inactif" ? Textes.Abonnement("inactif") : Textes.Erreur(r), true);
+                else Etat(r.Error == "abonnement_inactif" ? "Envoi refusé : abonnement inactif." : Textes.Erreur(r), true);
             });
         });
     }
