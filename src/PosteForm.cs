@@ -153,8 +153,6 @@ internal sealed class PosteForm : Form
         using (AjoutMedecinForm f = new AjoutMedecinForm(SecretStore.LoadToken()))
         {
             if (f.ShowDialog(this) != DialogResult.OK || f.Ajoute == null) return;
-            MedecinPoste deja = _cfg.ById(f.Ajoute.Id);
-            if (deja != null) _cfg.Medecins.Remove(deja);
             _cfg.Medecins.Add(f.Ajoute);
         }
         Enregistrer();
@@ -168,8 +166,6 @@ internal sealed class PosteForm : Form
             "Identifiant de " + m.Libelle + " dans votre logiciel métier (lettres, chiffres, . _ -) :", m.Login);
         if (login == null) return;
         login = login.ToLowerInvariant();
-        if (string.Equals(login, m.Login ?? string.Empty, StringComparison.OrdinalIgnoreCase)) return;
-        if (!Textes.LoginValide(login)) { Avertir(Textes.Erreur(new ApiResult { Error = "login_invalide" })); return; }
         ApiResult r;
         Attendre(true);
         try { r = InstallApi.ChangerLogin(SecretStore.LoadToken(), m.Id, login); }
@@ -191,8 +187,7 @@ internal sealed class PosteForm : Form
         Attendre(true);
         try { r = InstallApi.Retirer(SecretStore.LoadToken(), m.Id); }
         finally { Attendre(false); }
-        // Déjà absent côté serveur : on le retire aussi d'ici.
-        if (!r.Ok && r.Error != "medecin_introuvable") { Avertir(Textes.Erreur(r)); return; }
+        if (!r.Ok) { Avertir(Textes.Erreur(r)); return; }
         _cfg.Medecins.Remove(m);
         Enregistrer();
     }

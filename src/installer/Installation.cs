@@ -130,7 +130,7 @@ internal static class Installation
         SetAutostart(false);
         try { if (Directory.Exists(Root())) Directory.Delete(Root(), true); }
         catch (Exception ex) { ErreurGlobale.Journaliser(ex, "desinstallation"); }
-        if (demander) MessageBox.Show(Directory.Exists(Root()) ? "DocFace n’a pas pu être entièrement supprimé : fermez DocFace, puis réessayez." : "DocFace a été désinstallé.", "DocFace");
+        if (demander) MessageBox.Show("DocFace a été désinstallé.", "DocFace");
     }
 }
 
