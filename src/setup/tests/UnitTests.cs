@@ -863,6 +863,10 @@ static class UnitTests
             int http; string json, failure;
             BrateLorClient.Request("GET", url, token, null, out http, out json, out failure);
             T("E2E boutons par id médecin (HTTP 200)", http == 200);
+            pc.Server = server;
+            VideoInfo v = BrateLorClient.GetBoutons(token, "tu").Catalogue.Find(x => x.Disponible);
+            ApiResult env = v == null ? null : BrateLorClient.Envoyer(token, "tu", v.Slug, PhoneFr.NormalizeMobile("06 39 98 12 34"));
+            T("E2E envoi d'une vidéo disponible → abonnement_inactif (HTTP 402)", env != null && env.Http == 402 && env.Error == "abonnement_inactif");
             PosteConfig.Current = null;
             ApiResult st = InstallApi.Call("GET", "poste/abonnement?medecin=" + Uri.EscapeDataString(pc.Medecins[0].Id), token, null);
             T("E2E état d'abonnement lisible", st.Ok && st.Str("abonnement", "statut").Length > 0);
