@@ -558,6 +558,7 @@ internal sealed class BoxForm : Form
     {
         if (Demo) return;
         Rectangle vs = SystemInformation.VirtualScreen;
+        if (_watcher != null) _watcher.Paused = true;
         Opacity = 0;
         try
         {
@@ -582,7 +583,7 @@ internal sealed class BoxForm : Form
                 else Etat("Aucun numéro de portable (06 ou 07) lu dans la zone sélectionnée.", true);
             }
         }
-        finally { Opacity = 1; Cursor = Cursors.Default; }
+        finally { Opacity = 1; Cursor = Cursors.Default; if (_watcher != null) _watcher.Paused = false; }
     }
 
     /// <summary>Chaque minute : version saine confirmée, redémarrage sur une mise à jour prête quand personne n'envoie.</summary>

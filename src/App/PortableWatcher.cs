@@ -359,6 +359,7 @@ internal static class ZoneOcr
         int pad = 12 * scale;
         int w = src.Width * scale, h = src.Height * scale;
         Color bg = Dominant(src);
+        if (mode == 1 || mode == 2) { int l = (int)(0.299 * bg.R + 0.587 * bg.G + 0.114 * bg.B); bg = Color.FromArgb(l, l, l); }
         Bitmap big = new Bitmap(w + 2 * pad, h + 2 * pad, PixelFormat.Format24bppRgb);
         using (Graphics g = Graphics.FromImage(big))
         {

@@ -219,7 +219,7 @@ internal sealed class MainWin
 /// <summary>Capture d'une fenêtre de fond, même derrière une autre fenêtre ou partiellement hors écran.</summary>
 internal static class WindowCapture
 {
-    /// <summary>Zone de la fenêtre (coords client) avec repli sur le rendu d'écran pour les surfaces GDI/GPU.</summary>
+    /// <summary>Zone de la fenêtre (coords fenêtre) avec repli sur le rendu d'écran pour les surfaces GDI/GPU.</summary>
     public static Bitmap Region(IntPtr hwnd, Rectangle winRect, Rectangle rel, string pref, out string method)
     {
         method = "none";
@@ -275,7 +275,7 @@ internal static class WindowCapture
 /// </summary>
 internal sealed class IdentiteConfig
 {
-    public int WinW;               // largeur client à la capture : repère d'étirement du contenu
+    public int WinW;               // largeur de la fenêtre à la capture : repère d'étirement du contenu
     public int WinH;
     public Rectangle Zone;         // le sélecteur tout entier
     public bool HasId;
@@ -336,7 +336,7 @@ internal static class IdentiteStore
                 c.WinW = Dpi.S(c.WinW);
                 c.WinH = Dpi.S(c.WinH);
             }
-            if (c.Zone.Width < 20 || c.Zone.Height < 8) return null;
+            if (c.Zone.Width < 16 || c.Zone.Height < 8) return null;
             return c;
         }
         catch { return null; }

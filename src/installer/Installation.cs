@@ -130,7 +130,7 @@ internal static class Installation
         SetAutostart(false);
         try { if (Directory.Exists(Root())) Directory.Delete(Root(), true); }
         catch (Exception ex) { ErreurGlobale.Journaliser(ex, "desinstallation"); }
-        if (demander) MessageBox.Show("DocFace a été désinstallé.", "DocFace");
+        if (demander) MessageBox.Show(Directory.Exists(Root()) ? "DocFace n’a pas pu être entièrement supprimé : fermez DocFace, puis réessayez." : "DocFace a été désinstallé.", "DocFace");
     }
 }
 
@@ -225,9 +225,9 @@ internal static class Launcher
         string exe = null;
         try { exe = Decide(log); }
         catch (Exception ex) { ErreurGlobale.Journaliser(ex, "lanceur"); }
+        log.AppendLine("lance " + exe);
         try { File.AppendAllText(Path.Combine(Paths.LogsDir(), "lanceur.log"), DateTime.Now.ToString("s") + " " + log.ToString().Replace(Environment.NewLine, " ; ") + Environment.NewLine); }
         catch { }
-        log.AppendLine("lance " + exe);
         if (exe == null) { MessageBox.Show("DocFace n’est pas installé correctement. Réinstallez-le.", "DocFace"); return; }
         Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) });
     }

@@ -545,7 +545,7 @@ internal sealed class ChoixVideos : Panel
 		}
 		int num = Dpi.S(_slotH + _gap);
 		int num2 = Dpi.S(6) + list.Count * num;
-		int width = _liste.ClientSize.Width - Dpi.S(12) - ((num2 > _liste.ClientSize.Height) ? SystemInformation.VerticalScrollBarWidth : 0);
+		int width = _liste.Width - Dpi.S(12) - ((num2 > _liste.Height) ? SystemInformation.VerticalScrollBarWidth : 0);
 		_liste.AutoScrollPosition = Point.Empty;
 		for (int k = 0; k < list.Count; k++)
 		{

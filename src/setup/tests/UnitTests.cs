@@ -173,6 +173,13 @@ static class UnitTests
         T("normalisation +33 -> affichage 06",
           PhoneFr.Display(PhoneFr.NormalizeMobile("+33 6 39 98 12 34")) == "06 39 98 12 34");
         T("normalisation : 05 refusé", PhoneFr.NormalizeMobile("05 39 98 12 34") == null);
+        // Case sur fond coloré : gris + Otsu donne un texte noir sur fond blanc.
+        using (Bitmap orange = new Bitmap(200, 30))
+        {
+            using (Graphics g = Graphics.FromImage(orange)) { g.Clear(Color.FromArgb(255, 200, 100)); g.FillRectangle(Brushes.Black, 20, 8, 60, 14); }
+            using (Bitmap pre = ZoneOcr.Prepare(orange, 4, 2))
+                T("fond orange : gris + Otsu, fond blanc et texte noir", pre.GetPixel(448, 108).R == 255 && pre.GetPixel(248, 108).R == 0);
+        }
 
         // Une zone enregistrée est relue sans changement.
         PortableConfig c = new PortableConfig();
@@ -393,7 +400,7 @@ static class UnitTests
         T("largeur proportionnelle (140 % = 521 px)", grand.Width == 521);
         Fen.Taille = 1f; Dpi.F = d0;
         T("version invalide refusée", !Versions.Valid("1.0") && !Versions.Valid("1.0.0-beta") && !Versions.Valid("../1.0.0"));
-        T("AppVersion valide", Versions.Valid("1.0.6"));
+        T("AppVersion valide", Versions.Valid(AppVersion.Current));
     }
 
     // ---------- Manifeste -----------------------------------------------------------
@@ -456,7 +463,7 @@ static class UnitTests
         MiseAJour.PublicKeyOverride = null;
         bool keyOk = false;
         bool noPrivate = true;   // la clé publique embarquée ne contient JAMAIS la clé privée
-        try { using (RSACryptoServiceProvider k = new RSACryptoServiceProvider()) { k.PersistKeyInCsp = false; k.FromXmlString("<RSAKeyValue><Modulus>u2oAVPtJ4Se6Kpmy/F8oGZPFxqPEGkUveHkavMMcdtApO7Fe3U/tbrs1KfeISuBVcUkAuqCZouRx2ptFbs8p/GD7ptynFFhFJmFO8h0EePx7ml3aTt0apIed11+2oqnYo+0IW+/yDL70YkfOgoEHFgzg2M2zM4Svs8Kd2EtWKCz16B8FxnFvBPqZEUuDdJ76mhGFIoE9HbGBqZgKAWgKxCvYYMA2hpHu4cXk6/55GFR6wQZol4ujzOUNW2svhLZ6s/NshSCaNDRWC3HXAAlejpSH3Oo9KVhtMyqBVdppfyhVpyFkbvmx2p9Jq395uGEXhQA2qWsYsUPwVzkqnyyZWw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"); keyOk = k.KeySize >= 2048; noPrivate = k.PublicOnly; } } catch { }
+        try { using (RSACryptoServiceProvider k = new RSACryptoServiceProvider()) { k.PersistKeyInCsp = false; k.FromXmlString(MiseAJour.PublicKeyXml); keyOk = k.KeySize >= 2048; noPrivate = k.PublicOnly; } } catch { }
         T("clé publique embarquée (2048 bits, publique seulement)", keyOk && noPrivate);
         MiseAJour.PublicKeyOverride = _rsa.ToXmlString(false);
     }
@@ -688,6 +695,11 @@ static class UnitTests
         T("zone médecin : deux médecins lus = vide (jamais deviner)", MedecinZone.Trouver("Durand / Lemoine", liste) == "");
         // un identifiant court n'est pas reconnu à l'intérieur d'un mot
         T("zone médecin : identifiant court pas pris dans un mot", MedecinZone.Trouver("Realisation", liste) == "");
+        // une zone étroite acceptée au tracé (16 px et plus) est relue
+        IdentiteConfig zm = new IdentiteConfig(); zm.Zone = new Rectangle(10, 10, 18, 12); zm.WinW = 800; zm.WinH = 600;
+        MedecinZone.Save(zm);
+        T("zone médecin étroite (18 px) relue", MedecinZone.Load() != null);
+        MedecinZone.Delete();
         // Identité visuelle : initiales des médecins, icônes d'onglet par titre
         T("initiales : civilité ignorée", Style2.Initiales("M. EXEMPLE Jean") == "JE" && Style2.Initiales("Mme MARTIN Sophie") == "SM");
         T("icône par titre", Icones.Pour("Injection intravitréenne") == Icones.Type.Seringue
@@ -867,6 +879,9 @@ static class UnitTests
             VideoInfo v = BrateLorClient.GetBoutons(token, "tu").Catalogue.Find(x => x.Disponible);
             ApiResult env = v == null ? null : BrateLorClient.Envoyer(token, "tu", v.Slug, PhoneFr.NormalizeMobile("06 39 98 12 34"));
             T("E2E envoi d'une vidéo disponible → abonnement_inactif (HTTP 402)", env != null && env.Http == 402 && env.Error == "abonnement_inactif");
+            using (SettingsForm sf = new SettingsForm("tu", token, new BoutonsConfig()))   // liste non reçue
+                typeof(SettingsForm).GetMethod("OnSave", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(sf, new object[] { null, EventArgs.Empty });
+            T("E2E affichage : liste non reçue, Enregistrer n'efface rien", BrateLorClient.GetBoutons(token, "tu").Direct[0] != null);
             PosteConfig.Current = null;
             ApiResult st = InstallApi.Call("GET", "poste/abonnement?medecin=" + Uri.EscapeDataString(pc.Medecins[0].Id), token, null);
             T("E2E état d'abonnement lisible", st.Ok && st.Str("abonnement", "statut").Length > 0);

@@ -79,6 +79,7 @@ internal sealed class SettingsForm : Form
 
     void OnSave(object sender, EventArgs e)
     {
+        if (!_choix.Recu) return;
         _choix.Msg.Text = "Enregistrement…";
         string[] direct = _choix.Direct();
         string[] etendu = _choix.Etendu();
