@@ -48,7 +48,7 @@ internal static class MiseAJour
         if (!Versions.Valid(m.Version)) { return "version_invalide"; }
         if (String.IsNullOrEmpty(m.Sha256) || m.Sha256.Length != 64) { return "sha_invalide"; }
         if (m.Taille <= 0 || m.Taille > 50 * 1024 * 1024) { return "taille_invalide"; }
-        // Origine : le serveur actif, chemin /docface/ uniquement (pas de http://, pas de .., pas de query).
+        // Origine : le serveur actif, chemin /docface/ uniquement (pas de http://, pas de ..).
         string full = FullUrl(m, server);
         string prefix = (server ?? String.Empty).TrimEnd('/') + "/docface/";
         if (full == null || !full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || full.Contains("..")) { return "url_refusee"; }

@@ -114,9 +114,11 @@ internal sealed class ZonesForm : Form
     {
         string msg = null;
         IdentiteConfig cfg = null;
+        PortableWatcher watcher = PortableRuntime.Watcher;
+        if (watcher != null) watcher.Paused = true;
         Opacity = 0;
         try { cfg = MedecinZone.Definir(this, out msg); } catch { msg = "Le réglage a échoué. Réessayez."; }
-        finally { Opacity = 1; }
+        finally { Opacity = 1; if (watcher != null) watcher.Paused = false; }
         Activate();
         if (cfg != null)
         {

@@ -36,7 +36,7 @@ internal static class MedecinZone {
         using (System.Drawing.Bitmap img = WindowCapture.Region(m.Hwnd, m.Rect, zone, c.Capture, out methode)) {
             if (img == null) { Noter(string.Empty); return string.Empty; }
             string sig = PixelSig.Fingerprint(img);
-            if (sig == _sig) return _cle;          // même contenu déjà reconnu : inutile de relancer l'OCR
+            if (sig == _sig && (_cle.Length == 0 || p.ByKey(_cle) != null)) return _cle;          // même contenu déjà reconnu : inutile de relancer l'OCR
             string txt = BandOcr.Recognize(img);
             string cle = Trouver(txt, p.Medecins);
             txt = null;

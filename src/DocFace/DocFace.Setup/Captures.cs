@@ -152,7 +152,7 @@ internal static class Captures
                 bureau.ClientSize = new Size(Dpi.S(300), Dpi.S(150));
                 Snap(bureau, Path.Combine(outDir, "36_menu_notification.png"), delegate
                 {
-                    menu.Show(bureau, new Point(Dpi.S(150), Dpi.S(24)));
+                    menu.Show(bureau, new Point(Dpi.S(50), Dpi.S(24)));
                     Application.DoEvents();
                 });
                 menu.Close();

@@ -158,7 +158,7 @@ internal sealed class WizardForm : Form
     {
         Installation.SetAutostart(true);
         _cfg.AssistantTermine = true;
-        try { _cfg.Save(); } catch { /* l'assistant est rejouable à partir des Paramètres */ }
+        try { _cfg.Save(); } catch { /* assistantTermine reste à 0 : l'assistant se rouvre au prochain démarrage */ }
         DialogResult = DialogResult.OK;
         Close();
     }
@@ -482,8 +482,10 @@ internal sealed class WizardForm : Form
             if (Demo) { return; }
             string err;
             IdentiteConfig id = null;
+            Opacity = 0;
             try { id = MedecinZone.Definir(this, out err); }
             catch { err = "Le réglage a échoué. Réessayez."; }
+            finally { Opacity = 1; Activate(); }
             if (id != null)
             {
                 try { MedecinZone.Save(id); }

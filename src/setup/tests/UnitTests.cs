@@ -700,6 +700,20 @@ static class UnitTests
         MedecinZone.Save(zm);
         T("zone médecin étroite (18 px) relue", MedecinZone.Load() != null);
         MedecinZone.Delete();
+        // un identifiant changé dans « Ce poste » est pris en compte, même écran
+        using (Form zf = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(100, 100, 500, 80), BackColor = Color.White })
+        {
+            zf.Controls.Add(new Label { Text = "Dr DURAND Jerome", Font = new Font("DejaVu Sans", 20f), AutoSize = true, Location = new Point(10, 20) });
+            zf.Show(); Application.DoEvents(); Thread.Sleep(300);
+            PosteConfig pz = new PosteConfig(); pz.Medecins.Add(ma); PosteConfig.Current = pz;
+            IdentiteConfig zc = new IdentiteConfig(); zc.Zone = new Rectangle(0, 0, 500, 80); zc.WinW = 500; zc.WinH = 80; zc.Capture = "screen";
+            MedecinZone.Save(zc);
+            MainWin mw = new MainWin(); mw.Rect = zf.Bounds;
+            string avant = MedecinZone.Lire(mw);
+            ma.Login = "rex";
+            T("zone médecin : identifiant changé pris en compte", avant == "re" && MedecinZone.Lire(mw) == "rex");
+            ma.Login = "re"; MedecinZone.Delete(); PosteConfig.Current = null;
+        }
         // Identité visuelle : initiales des médecins, icônes d'onglet par titre
         T("initiales : civilité ignorée", Style2.Initiales("M. EXEMPLE Jean") == "JE" && Style2.Initiales("Mme MARTIN Sophie") == "SM");
         T("icône par titre", Icones.Pour("Injection intravitréenne") == Icones.Type.Seringue
