@@ -271,7 +271,7 @@ internal sealed class BoxForm : Form
         _tel.ReadOnly = confirme;
         _tel.ForeColor = _source == "invalide" ? Theme.StatusErr : Style2.Name;
         if (_source == "invalide") Etat("Numéro invalide : un portable commence par 06 ou 07.", true);
-        else if (_statutErreur && _statut.StartsWith("Numéro invalide")) Etat(string.Empty, false);
+        else if (_statutErreur && (_statut.StartsWith("Numéro invalide") || confirme && (_statut.StartsWith("Aucun") || _statut.StartsWith("Zone trop petite")))) Etat(string.Empty, false);
     }
 
     void Saisie(string texte) { Placer(texte, "manuel"); }
