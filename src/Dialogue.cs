@@ -1,4 +1,5 @@
-internal static class S2 {
+/// <summary>Fenêtres de dialogue à cartes (réglages, zones, ce poste, installation) : bandeau, cartes, boutons, textes.</summary>
+internal static class Dialogue {
     public static readonly System.Drawing.Color Fond = System.Drawing.Color.FromArgb(245, 248, 251);
 
     public static void Preparer(System.Windows.Forms.Form f, string titre, string sousTitre, int largeur, int hauteur) {
@@ -88,7 +89,7 @@ internal sealed class Carte : System.Windows.Forms.Panel {
     }
     protected override void OnPaint(System.Windows.Forms.PaintEventArgs e) {
         System.Drawing.Graphics g = e.Graphics;
-        Style2.Prepare(g, Parent != null ? Parent.BackColor : S2.Fond);
+        Style2.Prepare(g, Parent != null ? Parent.BackColor : Dialogue.Fond);
         using (System.Drawing.Drawing2D.GraphicsPath p = Style2.Arrondi(Style2.Interieur(Size, 1f), Dpi.Sf(9f))) {
             using (System.Drawing.SolidBrush fb = new System.Drawing.SolidBrush(System.Drawing.Color.White)) g.FillPath(fb, p);
             using (System.Drawing.Pen pe = new System.Drawing.Pen(System.Drawing.Color.FromArgb(210, 224, 238))) g.DrawPath(pe, p);

@@ -23,17 +23,17 @@ internal sealed class PosteForm : Form
         Dpi.Suivre(this);
         _cfg = cfg;
         _demo = demo;
-        S2.Preparer(this, "Ce poste", "Médecins de ce poste, abonnements et réglages de la fenêtre.", W, 620);
+        Dialogue.Preparer(this, "Ce poste", "Médecins de ce poste, abonnements et réglages de la fenêtre.", W, 620);
 
         // Nom de l'ordinateur.
-        Carte cNom = S2.NouvelleCarte(this, 16, 80, CW, 52);
-        S2.Texte(cNom, "Ordinateur", 16, 14, 160, 24, 10f, true, Style2.Name);
-        Label nom = S2.Texte(cNom, string.IsNullOrEmpty(cfg.PosteNom) ? "—" : cfg.PosteNom, 180, 14, CW - 196, 24, 10f, false, Style2.Name);
+        Carte cNom = Dialogue.NouvelleCarte(this, 16, 80, CW, 52);
+        Dialogue.Texte(cNom, "Ordinateur", 16, 14, 160, 24, 10f, true, Style2.Name);
+        Label nom = Dialogue.Texte(cNom, string.IsNullOrEmpty(cfg.PosteNom) ? "—" : cfg.PosteNom, 180, 14, CW - 196, 24, 10f, false, Style2.Name);
         nom.AutoEllipsis = true;
 
         // Médecins.
-        Carte cMed = S2.NouvelleCarte(this, 16, 142, CW, 240);
-        S2.Texte(cMed, "Médecins de ce poste", 16, 10, 300, 24, 10f, true, Style2.Name);
+        Carte cMed = Dialogue.NouvelleCarte(this, 16, 142, CW, 240);
+        Dialogue.Texte(cMed, "Médecins de ce poste", 16, 10, 300, 24, 10f, true, Style2.Name);
         _liste = new ListView();
         _liste.View = View.Details;
         _liste.FullRowSelect = true;
@@ -46,19 +46,19 @@ internal sealed class PosteForm : Form
         _liste.Columns.Add("Médecin", Dpi.S(300));
         _liste.Columns.Add("Abonnement", Dpi.S(230));
         cMed.Controls.Add(_liste);
-        Button ajouter = S2.Bouton(cMed, "Ajouter un médecin…", 16, 192, 170, true);
-        Button changer = S2.Bouton(cMed, "Changer l’identifiant…", 194, 192, 170, false);
-        Button retirer = S2.Bouton(cMed, "Retirer", 372, 192, 96, false);
-        Button actualiser = S2.Bouton(cMed, "Actualiser", 476, 192, 96, false);
+        Button ajouter = Dialogue.Bouton(cMed, "Ajouter un médecin…", 16, 192, 170, true);
+        Button changer = Dialogue.Bouton(cMed, "Changer l’identifiant…", 194, 192, 170, false);
+        Button retirer = Dialogue.Bouton(cMed, "Retirer", 372, 192, 96, false);
+        Button actualiser = Dialogue.Bouton(cMed, "Actualiser", 476, 192, 96, false);
         ajouter.Click += delegate { Agir("ce_poste_ajout", OnAjouter); };
         changer.Click += delegate { Agir("ce_poste_login", OnChangerLogin); };
         retirer.Click += delegate { Agir("ce_poste_retrait", OnRetirer); };
         actualiser.Click += delegate { Agir("ce_poste_sync", OnActualiser); };
 
         // Coin de la fenêtre.
-        Carte cCoin = S2.NouvelleCarte(this, 16, 392, CW, 78);
-        S2.Texte(cCoin, "Coin de la fenêtre", 16, 10, 320, 22, 10f, true, Style2.Name);
-        S2.Texte(cCoin, "Coin de l’écran où s’ouvre la fenêtre des boutons.", 16, 34, 320, 36, 9f, false, Style2.Line);
+        Carte cCoin = Dialogue.NouvelleCarte(this, 16, 392, CW, 78);
+        Dialogue.Texte(cCoin, "Coin de la fenêtre", 16, 10, 320, 22, 10f, true, Style2.Name);
+        Dialogue.Texte(cCoin, "Coin de l’écran où s’ouvre la fenêtre des boutons.", 16, 34, 320, 36, 9f, false, Style2.Line);
         _coin = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = Dpi.Font("Segoe UI", 9.5f) };
         _coin.Bounds = new System.Drawing.Rectangle(Dpi.S(CW - 16 - 220), Dpi.S(25), Dpi.S(220), Dpi.S(28));
         _coin.Items.AddRange(NomsCoins);
@@ -70,11 +70,11 @@ internal sealed class PosteForm : Form
         cCoin.Controls.Add(_coin);
 
         // Mise à jour.
-        Carte cMaj = S2.NouvelleCarte(this, 16, 480, CW, 78);
-        S2.Texte(cMaj, "Mise à jour", 16, 10, 320, 22, 10f, true, Style2.Name);
-        _maj = S2.Texte(cMaj, string.Empty, 16, 34, CW - 32, 38, 9f, false, Style2.Line);
+        Carte cMaj = Dialogue.NouvelleCarte(this, 16, 480, CW, 78);
+        Dialogue.Texte(cMaj, "Mise à jour", 16, 10, 320, 22, 10f, true, Style2.Name);
+        _maj = Dialogue.Texte(cMaj, string.Empty, 16, 34, CW - 32, 38, 9f, false, Style2.Line);
 
-        Button fermer = S2.Bouton(this, "Fermer", W - 16 - 110, 572, 110, true);
+        Button fermer = Dialogue.Bouton(this, "Fermer", W - 16 - 110, 572, 110, true);
         fermer.DialogResult = DialogResult.OK;
         AcceptButton = fermer; CancelButton = fermer;
         ClientSize = new System.Drawing.Size(Dpi.S(W), Dpi.S(572 + 32 + 16));

@@ -20,7 +20,7 @@ internal sealed class ReglagesForm : Form
         _login = login ?? string.Empty;
         _token = token;
         _boutons = boutons;
-        S2.Preparer(this, "Réglages", "BrateLor" + (string.IsNullOrEmpty(medecin) ? "" : " · " + medecin), W, 600);
+        Dialogue.Preparer(this, "Réglages", "BrateLor" + (string.IsNullOrEmpty(medecin) ? "" : " · " + medecin), W, 600);
         Dpi.Suivre(this);
 
         int y = 80;
@@ -29,9 +29,9 @@ internal sealed class ReglagesForm : Form
         Section(y, "Zones d’identification", "Où BrateLor lit le portable du patient et le médecin connecté.", "Ouvrir…", OnZones); y += 88;
         Section(y, "Position de la fenêtre", "Une fenêtre d’exemple apparaît : ajustez-la, placez-la, puis validez.", "Sauvegarder la position de la fenêtre", OnPosition); y += 88;
 
-        var cTaille = S2.NouvelleCarte(this, 16, y, CW, CH);
-        S2.Texte(cTaille, "Taille de la fenêtre", 16, 10, 280, 22, 10F, true, Style2.Name);
-        S2.Texte(cTaille, "Textes, initiales et boutons s’agrandissent ensemble.", 16, 34, 280, 36, 9F, false, Style2.Line);
+        var cTaille = Dialogue.NouvelleCarte(this, 16, y, CW, CH);
+        Dialogue.Texte(cTaille, "Taille de la fenêtre", 16, 10, 280, 22, 10F, true, Style2.Name);
+        Dialogue.Texte(cTaille, "Textes, initiales et boutons s’agrandissent ensemble.", 16, 34, 280, 36, 9F, false, Style2.Line);
         _taille = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = Dpi.Font("Segoe UI", 9.5F), Location = new System.Drawing.Point(Dpi.S(312), Dpi.S(25)), Width = Dpi.S(BW) };
         cTaille.Controls.Add(_taille);
         RemplirTaille();
@@ -44,14 +44,14 @@ internal sealed class ReglagesForm : Form
         y += 88;
 
         // Mise à jour (client installé uniquement).
-        var c6 = S2.NouvelleCarte(this, 16, y, CW, CH);
-        S2.Texte(c6, "Mise à jour", 16, 10, 280, 22, 10F, true, Style2.Name);
-        _maj = S2.Texte(c6, "", 16, 34, 280, 36, 9F, false, Style2.Line);
-        Button bMaj = S2.Bouton(c6, "Rechercher une mise à jour", 312, 23, BW, false);
+        var c6 = Dialogue.NouvelleCarte(this, 16, y, CW, CH);
+        Dialogue.Texte(c6, "Mise à jour", 16, 10, 280, 22, 10F, true, Style2.Name);
+        _maj = Dialogue.Texte(c6, "", 16, 34, 280, 36, 9F, false, Style2.Line);
+        Button bMaj = Dialogue.Bouton(c6, "Rechercher une mise à jour", 312, 23, BW, false);
         bMaj.Click += delegate { OnMaj(); };
         y += 94;
 
-        Button fermer = S2.Bouton(this, "Fermer", 454, y, 110, true);
+        Button fermer = Dialogue.Bouton(this, "Fermer", 454, y, 110, true);
         fermer.DialogResult = DialogResult.OK;
         AcceptButton = fermer; CancelButton = fermer;
         ClientSize = new System.Drawing.Size(Dpi.S(W), Dpi.S(y + 32 + 16));
@@ -90,10 +90,10 @@ internal sealed class ReglagesForm : Form
 
     void Section(int y, string titre, string desc, string bouton, Action clic)
     {
-        var c = S2.NouvelleCarte(this, 16, y, CW, CH);
-        S2.Texte(c, titre, 16, 10, 280, 22, 10F, true, Style2.Name);
-        S2.Texte(c, desc, 16, 34, 280, 36, 9F, false, Style2.Line);
-        Button b = S2.Bouton(c, bouton, 312, 23, BW, true);
+        var c = Dialogue.NouvelleCarte(this, 16, y, CW, CH);
+        Dialogue.Texte(c, titre, 16, 10, 280, 22, 10F, true, Style2.Name);
+        Dialogue.Texte(c, desc, 16, 34, 280, 36, 9F, false, Style2.Line);
+        Button b = Dialogue.Bouton(c, bouton, 312, 23, BW, true);
         b.Click += delegate
         {
             try { clic(); }

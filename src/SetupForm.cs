@@ -14,15 +14,15 @@ internal sealed class SetupForm : Form
     {
         Marque.Iconiser(this);
         Dpi.Suivre(this);
-        S2.Preparer(this, "Installation", "DocFace 1.0.6 s’installe sur ce compte Windows.", 480, 200);
+        Dialogue.Preparer(this, "Installation", "DocFace 1.0.6 s’installe sur ce compte Windows.", 480, 200);
 
-        Carte c = S2.NouvelleCarte(this, 16, 80, 448, 104);
-        _etat = S2.Texte(c, string.Empty, 16, 14, 416, 24, 10f, true, Style2.Name);
+        Carte c = Dialogue.NouvelleCarte(this, 16, 80, 448, 104);
+        _etat = Dialogue.Texte(c, string.Empty, 16, 14, 416, 24, 10f, true, Style2.Name);
         _barre = new ProgressBar();
         _barre.Minimum = 0; _barre.Maximum = 100;
         _barre.Bounds = new System.Drawing.Rectangle(Dpi.S(16), Dpi.S(46), Dpi.S(416), Dpi.S(20));
         c.Controls.Add(_barre);
-        S2.Texte(c, "Vos réglages existants sont conservés.", 16, 74, 416, 22, 9f, false, Style2.Line);
+        Dialogue.Texte(c, "Vos réglages existants sont conservés.", 16, 74, 416, 22, 9f, false, Style2.Line);
         Valeur = 0;
 
         FormClosing += delegate (object s, FormClosingEventArgs e)

@@ -22,23 +22,23 @@ internal sealed class SetupToast : Form
         Dpi.Suivre(this);
         string sujet = titre ?? string.Empty;
         if (sujet.StartsWith("DocFace - ", StringComparison.Ordinal)) sujet = sujet.Substring(10);
-        S2.Preparer(this, sujet, "Repérage à l’écran, en deux étapes.", W, 200);
+        Dialogue.Preparer(this, sujet, "Repérage à l’écran, en deux étapes.", W, 200);
         Text = titre;
         TopMost = true;
 
         // Hauteur du texte mesurée : les consignes sont de longueur variable.
-        Label l = S2.Texte(this, texte, 0, 0, W - 64, 20, 9.5f, false, Style2.Name);
+        Label l = Dialogue.Texte(this, texte, 0, 0, W - 64, 20, 9.5f, false, Style2.Name);
         Size besoin = TextRenderer.MeasureText(l.Text, l.Font, new Size(l.Width, int.MaxValue), TextFormatFlags.WordBreak);
         int h = Math.Max(Dpi.S(40), besoin.Height + Dpi.S(6));
-        Carte c = S2.NouvelleCarte(this, 16, 80, W - 32, 0);
+        Carte c = Dialogue.NouvelleCarte(this, 16, 80, W - 32, 0);
         c.Height = h + Dpi.S(28);
         Controls.Remove(l);
         c.Controls.Add(l);
         l.Bounds = new Rectangle(Dpi.S(16), Dpi.S(14), l.Width, h);
 
         int y = c.Bottom + Dpi.S(14);
-        Button capturer = S2.Bouton(this, "Capturer l’écran", W - 16 - 110 - 8 - 160, 0, 160, true);
-        Button annuler = S2.Bouton(this, "Annuler", W - 16 - 110, 0, 110, false);
+        Button capturer = Dialogue.Bouton(this, "Capturer l’écran", W - 16 - 110 - 8 - 160, 0, 160, true);
+        Button annuler = Dialogue.Bouton(this, "Annuler", W - 16 - 110, 0, 110, false);
         capturer.Top = y; annuler.Top = y;
         capturer.DialogResult = DialogResult.OK;
         annuler.DialogResult = DialogResult.Cancel;

@@ -20,7 +20,7 @@ internal sealed class ZonesForm : Form
     {
         Marque.Iconiser(this);
         _login = login ?? string.Empty;
-        S2.Preparer(this, "Sélection des zones d’identification", "BrateLor lit sur votre écran les informations nécessaires.", W, 400);
+        Dialogue.Preparer(this, "Sélection des zones d’identification", "BrateLor lit sur votre écran les informations nécessaires.", W, 400);
         Dpi.Suivre(this);
 
         int y = 80;
@@ -36,7 +36,7 @@ internal sealed class ZonesForm : Form
             out _medState, out _medView, out _medReset);
         y += 128;
 
-        Button bClose = S2.Bouton(this, "Fermer", 534, y, 110, true);
+        Button bClose = Dialogue.Bouton(this, "Fermer", 534, y, 110, true);
         bClose.DialogResult = DialogResult.OK;
         AcceptButton = bClose; CancelButton = bClose;
         ClientSize = new Size(Dpi.S(W), Dpi.S(y + 32 + 16));
@@ -51,17 +51,17 @@ internal sealed class ZonesForm : Form
     void Ligne(int y, string titre, Action voir, Action redefinir, Action reinit,
         out Label etat, out Button voirB, out Button reinitB)
     {
-        var card = S2.NouvelleCarte(this, 16, y, CW, CH);
-        S2.Texte(card, titre, 16, 10, 596, 42, 10F, false, Style2.Name);
+        var card = Dialogue.NouvelleCarte(this, 16, y, CW, CH);
+        Dialogue.Texte(card, titre, 16, 10, 596, 42, 10F, false, Style2.Name);
         const int bw = 120, by = 68;
         int right = 612;
         int x = right - 3 * bw - 16;
 
-        etat = S2.Texte(card, string.Empty, 16, by + 6, x - 24, 20, 9F, false, Style2.StatusFg);
+        etat = Dialogue.Texte(card, string.Empty, 16, by + 6, x - 24, 20, 9F, false, Style2.StatusFg);
         etat.AutoEllipsis = true;
-        Button b1 = S2.Bouton(card, "Définir…", x, by, bw, true);
-        voirB = S2.Bouton(card, "Voir la zone", x + bw + 8, by, bw, false);
-        reinitB = S2.Bouton(card, "Réinitialiser", x + 2 * (bw + 8), by, bw, false);
+        Button b1 = Dialogue.Bouton(card, "Définir…", x, by, bw, true);
+        voirB = Dialogue.Bouton(card, "Voir la zone", x + bw + 8, by, bw, false);
+        reinitB = Dialogue.Bouton(card, "Réinitialiser", x + 2 * (bw + 8), by, bw, false);
 
         voirB.Click += delegate { voir(); };
         b1.Click += delegate { redefinir(); };
