@@ -13,7 +13,7 @@ internal sealed class GearHit : TitleHit
 		Text = string.Empty;
 		AccessibleName = "Paramètres";
 		AccessibleRole = AccessibleRole.PushButton;
-		SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, value: true);
+		SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
 	}
 
 	protected override void OnForeColorChanged(EventArgs e)
@@ -28,8 +28,8 @@ internal sealed class GearHit : TitleHit
 		graphics.Clear(BackColor);
 		graphics.SmoothingMode = SmoothingMode.AntiAlias;
 		graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
-		float rExt = (float)Math.Min(base.Width, base.Height) * 0.66f;
-		using (GraphicsPath path = Chemin((float)base.Width / 2f, (float)base.Height / 2f, rExt / 2f))
+		float rExt = Math.Min(Width, Height) * 0.66f;
+		using (GraphicsPath path = Chemin(Width / 2f, Height / 2f, rExt / 2f))
 		{
 			using (SolidBrush brush = new SolidBrush(ForeColor))
 			{
@@ -46,17 +46,17 @@ internal sealed class GearHit : TitleHit
 		List<PointF> list = new List<PointF>();
 		for (int i = 0; i < 8; i++)
 		{
-			double num2 = (double)i * 2.0 * Math.PI / 8.0;
-			double num3 = Math.Asin((double)r2 / (double)rExt);
-			double num4 = Math.Asin((double)r2 / (double)r);
-			list.Add(Polar(cx, cy, r, num2 - num4));
-			list.Add(Polar(cx, cy, rExt, num2 - num3));
-			list.Add(Polar(cx, cy, rExt, num2 + num3));
-			list.Add(Polar(cx, cy, r, num2 + num4));
-			double num5 = (double)(i + 1) * 2.0 * Math.PI / 8.0 - num4;
+			double angle = i * 2.0 * Math.PI / 8.0;
+			double demiDentExt = Math.Asin((double)r2 / rExt);
+			double demiDentInt = Math.Asin((double)r2 / r);
+			list.Add(Polar(cx, cy, r, angle - demiDentInt));
+			list.Add(Polar(cx, cy, rExt, angle - demiDentExt));
+			list.Add(Polar(cx, cy, rExt, angle + demiDentExt));
+			list.Add(Polar(cx, cy, r, angle + demiDentInt));
+			double finCreux = (i + 1) * 2.0 * Math.PI / 8.0 - demiDentInt;
 			for (int j = 1; j <= 3; j++)
 			{
-				list.Add(Polar(cx, cy, r, num2 + num4 + (num5 - num2 - num4) * (double)j / 4.0));
+				list.Add(Polar(cx, cy, r, angle + demiDentInt + (finCreux - angle - demiDentInt) * j / 4.0));
 			}
 		}
 		GraphicsPath graphicsPath = new GraphicsPath(FillMode.Alternate);
@@ -67,7 +67,7 @@ internal sealed class GearHit : TitleHit
 
 	private static PointF Polar(float cx, float cy, float r, double a)
 	{
-		return new PointF(cx + (float)((double)r * Math.Cos(a)), cy + (float)((double)r * Math.Sin(a)));
+		return new PointF(cx + (float)(r * Math.Cos(a)), cy + (float)(r * Math.Sin(a)));
 	}
 }
 internal sealed class PairingForm : Form
@@ -80,39 +80,39 @@ internal sealed class PairingForm : Form
 	{
 		Marque.Iconiser(this);
 		Text = "Associer ce poste";
-		base.FormBorderStyle = FormBorderStyle.FixedDialog;
-		base.MaximizeBox = false;
-		base.MinimizeBox = false;
-		base.StartPosition = FormStartPosition.CenterScreen;
-		base.ClientSize = new Size(Dpi.S(360), Dpi.S(150));
+		FormBorderStyle = FormBorderStyle.FixedDialog;
+		MaximizeBox = false;
+		MinimizeBox = false;
+		StartPosition = FormStartPosition.CenterScreen;
+		ClientSize = new Size(Dpi.S(360), Dpi.S(150));
 		Font = Dpi.Font("Segoe UI", 9f);
 		Dpi.Suivre(this);
-		base.ShowInTaskbar = true;
-		base.TopMost = true;
+		ShowInTaskbar = true;
+		TopMost = true;
 		Label label = new Label();
 		label.Text = "Collez le jeton d’association de ce poste, puis validez. Il sera enregistré de façon chiffrée sur ce compte Windows.";
 		label.Location = new Point(Dpi.S(12), Dpi.S(12));
 		label.Size = new Size(Dpi.S(336), Dpi.S(48));
-		base.Controls.Add(label);
+		Controls.Add(label);
 		_box = new TextBox();
 		_box.UseSystemPasswordChar = true;
 		_box.Location = new Point(Dpi.S(12), Dpi.S(66));
 		_box.Size = new Size(Dpi.S(336), Dpi.S(24));
-		base.Controls.Add(_box);
-		Button button = new Button();
-		button.Text = "Associer";
-		button.DialogResult = DialogResult.OK;
-		button.Location = new Point(Dpi.S(172), Dpi.S(108));
-		button.Size = new Size(Dpi.S(86), Dpi.S(26));
-		base.Controls.Add(button);
-		Button button2 = new Button();
-		button2.Text = "Annuler";
-		button2.DialogResult = DialogResult.Cancel;
-		button2.Location = new Point(Dpi.S(262), Dpi.S(108));
-		button2.Size = new Size(Dpi.S(86), Dpi.S(26));
-		base.Controls.Add(button2);
-		AcceptButton = button;
-		CancelButton = button2;
+		Controls.Add(_box);
+		Button associer = new Button();
+		associer.Text = "Associer";
+		associer.DialogResult = DialogResult.OK;
+		associer.Location = new Point(Dpi.S(172), Dpi.S(108));
+		associer.Size = new Size(Dpi.S(86), Dpi.S(26));
+		Controls.Add(associer);
+		Button annuler = new Button();
+		annuler.Text = "Annuler";
+		annuler.DialogResult = DialogResult.Cancel;
+		annuler.Location = new Point(Dpi.S(262), Dpi.S(108));
+		annuler.Size = new Size(Dpi.S(86), Dpi.S(26));
+		Controls.Add(annuler);
+		AcceptButton = associer;
+		CancelButton = annuler;
 	}
 }
 internal sealed class DragPayload
@@ -144,9 +144,9 @@ internal sealed class SlotBox : Panel
 	public SlotBox()
 	{
 		BackColor = Theme.SlotEmpty;
-		base.BorderStyle = BorderStyle.FixedSingle;
-		base.AllowDrop = true;
-		base.Height = Dpi.S(36);
+		BorderStyle = BorderStyle.FixedSingle;
+		AllowDrop = true;
+		Height = Dpi.S(36);
 		_title = new Label();
 		_title.AutoEllipsis = true;
 		_title.Dock = DockStyle.Fill;
@@ -161,8 +161,8 @@ internal sealed class SlotBox : Panel
 		_clear.ForeColor = Theme.TitleMuted;
 		_clear.Cursor = Cursors.Hand;
 		_clear.Visible = false;
-		base.Controls.Add(_clear);
-		base.Controls.Add(_title);
+		Controls.Add(_clear);
+		Controls.Add(_title);
 		_clear.Click += delegate
 		{
 			if (this.ClearRequested != null)
@@ -186,7 +186,7 @@ internal sealed class SlotBox : Panel
 		base.OnResize(e);
 		if (_clear != null)
 		{
-			_clear.Location = new Point(base.Width - Dpi.S(22), (base.Height - Dpi.S(20)) / 2);
+			_clear.Location = new Point(Width - Dpi.S(22), (Height - Dpi.S(20)) / 2);
 		}
 	}
 
@@ -248,10 +248,10 @@ internal sealed class SlotBox : Panel
 	{
 		if (e.Data.GetDataPresent(typeof(DragPayload)))
 		{
-			DragPayload e2 = (DragPayload)e.Data.GetData(typeof(DragPayload));
+			DragPayload p = (DragPayload)e.Data.GetData(typeof(DragPayload));
 			if (this.Dropped != null)
 			{
-				this.Dropped(this, e2);
+				this.Dropped(this, p);
 			}
 		}
 	}
@@ -292,17 +292,17 @@ internal sealed class ChoixVideos : Panel
 	{
 		_slotH = slotH;
 		_gap = gap;
-		int num = listW + 20;
-		int num2 = slotH + gap;
-		int num3 = 24;
-		int num4 = num3 + 3 * num2 + 6;
-		int num5 = num4 + 24;
-		int num6 = num5 + 5 * num2;
-		base.Size = new Size(Dpi.S(num + 2 * slotW + gap), Dpi.S(num6 + (avecMsg ? 36 : 0)));
+		int xCases = listW + 20;
+		int pas = slotH + gap;
+		int yDirect = 24;
+		int yTitreEtendu = yDirect + 3 * pas + 6;
+		int yEtendu = yTitreEtendu + 24;
+		int yFin = yEtendu + 5 * pas;
+		Size = new Size(Dpi.S(xCases + 2 * slotW + gap), Dpi.S(yFin + (avecMsg ? 36 : 0)));
 		Titre("Vidéos de la spécialité", 0, 0, listW);
 		_liste = new Panel();
-		_liste.Location = new Point(0, Dpi.S(num3));
-		_liste.Size = new Size(Dpi.S(listW), base.Height - Dpi.S(num3) - (avecMsg ? Dpi.S(4) : 0));
+		_liste.Location = new Point(0, Dpi.S(yDirect));
+		_liste.Size = new Size(Dpi.S(listW), Height - Dpi.S(yDirect) - (avecMsg ? Dpi.S(4) : 0));
 		_liste.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
 		_liste.AutoScroll = true;
 		_liste.BackColor = Color.FromArgb(240, 245, 250);
@@ -310,7 +310,7 @@ internal sealed class ChoixVideos : Panel
 		_liste.AllowDrop = true;
 		_liste.DragEnter += SurEntree;
 		_liste.DragDrop += SurDepotListe;
-		base.Controls.Add(_liste);
+		Controls.Add(_liste);
 		_vide = new Label();
 		_vide.ForeColor = Style2.Line;
 		_vide.BackColor = _liste.BackColor;
@@ -320,22 +320,22 @@ internal sealed class ChoixVideos : Panel
 		_vide.DragEnter += SurEntree;
 		_vide.DragDrop += SurDepotListe;
 		_liste.Controls.Add(_vide);
-		Titre("En direct (6 boutons toujours visibles)", num, 0, 2 * slotW + gap);
+		Titre("En direct (6 boutons toujours visibles)", xCases, 0, 2 * slotW + gap);
 		for (int i = 0; i < 6; i++)
 		{
-			_direct[i] = Emplacement("D", i, new Rectangle(num + i % 2 * (slotW + gap), num3 + i / 2 * num2, slotW, slotH));
+			_direct[i] = Emplacement("D", i, new Rectangle(xCases + i % 2 * (slotW + gap), yDirect + i / 2 * pas, slotW, slotH));
 		}
-		Titre("Vue agrandie (10 boutons)", num, num4, 2 * slotW + gap);
+		Titre("Vue agrandie (10 boutons)", xCases, yTitreEtendu, 2 * slotW + gap);
 		for (int j = 0; j < 10; j++)
 		{
-			_etendu[j] = Emplacement("E", j, new Rectangle(num + j % 2 * (slotW + gap), num5 + j / 2 * num2, slotW, slotH));
+			_etendu[j] = Emplacement("E", j, new Rectangle(xCases + j % 2 * (slotW + gap), yEtendu + j / 2 * pas, slotW, slotH));
 		}
 		Msg = new Label();
 		Msg.ForeColor = Theme.StatusErr;
-		Msg.Location = new Point(Dpi.S(num), Dpi.S(num6 + 4));
+		Msg.Location = new Point(Dpi.S(xCases), Dpi.S(yFin + 4));
 		Msg.Size = new Size(Dpi.S(2 * slotW + gap), avecMsg ? Dpi.S(30) : 0);
 		Msg.Visible = avecMsg;
-		base.Controls.Add(Msg);
+		Controls.Add(Msg);
 	}
 
 	private void Titre(string t, int x, int y, int w)
@@ -347,7 +347,7 @@ internal sealed class ChoixVideos : Panel
 		label.Location = new Point(Dpi.S(x), Dpi.S(y));
 		label.Size = new Size(Dpi.S(w), Dpi.S(20));
 		label.AutoEllipsis = true;
-		base.Controls.Add(label);
+		Controls.Add(label);
 	}
 
 	private VideoButton Emplacement(string zone, int idx, Rectangle r)
@@ -394,7 +394,7 @@ internal sealed class ChoixVideos : Panel
 				DropOn(zone, idx, (DragPayload)e.Data.GetData(typeof(DragPayload)));
 			}
 		};
-		base.Controls.Add(b);
+		Controls.Add(b);
 		return b;
 	}
 
@@ -418,12 +418,11 @@ internal sealed class ChoixVideos : Panel
 	public void Charger(BoutonsConfig cfg)
 	{
 		Recu = cfg != null && cfg.Ok;
-		_vide.Tag = ((cfg != null && !cfg.Ok) ? ("Liste non reçue : " + Messages.ApiError(cfg.Http, cfg.Error) + "\r\nFermez puis rouvrez cette fenêtre.") : ((string)null));
+		_vide.Tag = (cfg != null && !cfg.Ok) ? ("Liste non reçue : " + Messages.ApiError(cfg.Http, cfg.Error) + "\r\nFermez puis rouvrez cette fenêtre.") : null;
 		_catalogue = new List<VideoInfo>();
 		if (cfg != null && cfg.Catalogue != null)
 		{
-			List<VideoInfo> catalogue = cfg.Catalogue;
-			foreach (VideoInfo videoInfo in catalogue)
+			foreach (VideoInfo videoInfo in cfg.Catalogue)
 			{
 				_catalogue.Add(videoInfo.Clone());
 			}
@@ -466,15 +465,15 @@ internal sealed class ChoixVideos : Panel
 	{
 		get
 		{
-			int num = 0;
+			int n = 0;
 			foreach (VideoInfo item in _catalogue)
 			{
 				if (!IsPlaced(item.Slug))
 				{
-					num++;
+					n++;
 				}
 			}
-			return num;
+			return n;
 		}
 	}
 
@@ -543,9 +542,9 @@ internal sealed class ChoixVideos : Panel
 				list.Add(item);
 			}
 		}
-		int num = Dpi.S(_slotH + _gap);
-		int num2 = Dpi.S(6) + list.Count * num;
-		int width = _liste.Width - Dpi.S(12) - ((num2 > _liste.Height) ? SystemInformation.VerticalScrollBarWidth : 0);
+		int pas = Dpi.S(_slotH + _gap);
+		int hauteur = Dpi.S(6) + list.Count * pas;
+		int width = _liste.Width - Dpi.S(12) - ((hauteur > _liste.Height) ? SystemInformation.VerticalScrollBarWidth : 0);
 		_liste.AutoScrollPosition = Point.Empty;
 		for (int k = 0; k < list.Count; k++)
 		{
@@ -554,7 +553,7 @@ internal sealed class ChoixVideos : Panel
 			b.SousTitreBientot = "À venir";
 			Montrer(b, v);
 			b.Croix = false;
-			b.Bounds = new Rectangle(Dpi.S(6), Dpi.S(6) + k * num, width, Dpi.S(_slotH));
+			b.Bounds = new Rectangle(Dpi.S(6), Dpi.S(6) + k * pas, width, Dpi.S(_slotH));
 			b.AllowDrop = true;
 			b.DragEnter += SurEntree;
 			b.DragDrop += SurDepotListe;
@@ -626,7 +625,7 @@ internal sealed class ChoixVideos : Panel
 		if (p != null && p.Video != null)
 		{
 			VideoInfo videoInfo = p.Video.Clone();
-			VideoInfo videoInfo2 = ((zone == "D") ? _d[index] : _e[index]);
+			VideoInfo remplacee = ((zone == "D") ? _d[index] : _e[index]);
 			if (p.Kind == "C")
 			{
 				RemoveSlug(videoInfo.Slug);
@@ -639,11 +638,11 @@ internal sealed class ChoixVideos : Panel
 				}
 				if (p.Kind == "D")
 				{
-					_d[p.Index] = videoInfo2;
+					_d[p.Index] = remplacee;
 				}
 				else
 				{
-					_e[p.Index] = videoInfo2;
+					_e[p.Index] = remplacee;
 				}
 			}
 			if (zone == "D")
