@@ -46,7 +46,7 @@ internal static class Captures
             string[] pages = { "01_bienvenue", "02_logiciel", "03_compte", "04_zones", "05_fenetre", "06_videos", "07_fin" };
             for (int k = 0; k < pages.Length; k++)
             {
-                using (WizardForm w = new WizardForm(0, true))
+                using (WizardForm w = new WizardForm(WizardForm.StepBienvenue, true))
                 {
                     PosteConfig c = w.Config;
                     c.LogicielId = "oplus"; c.LogicielNom = ""; c.LogicielProc = "cl"; c.LogicielCls = "gdkWindowToplevel";
@@ -83,13 +83,13 @@ internal static class Captures
 
             // — 6 bis. Page des vidéos : vide, partielle, remplie —
             foreach (string etat in new[] { "vide", "partiel", "rempli" })
-                using (WizardForm w = new WizardForm(0, true))
+                using (WizardForm w = new WizardForm(WizardForm.StepBienvenue, true))
                 {
                     PosteConfig c = w.Config;
                     c.LogicielId = "oplus"; c.LogicielNom = ""; c.LogicielProc = "cl"; c.LogicielCls = "gdkWindowToplevel";
                     Logiciel.Apply(c);
                     BoutonsConfig demo = CatalogueDemo(etat == "vide" ? 0 : etat == "partiel" ? 3 : 6, etat == "vide" ? 0 : etat == "partiel" ? 2 : 10);
-                    Snap(w, Path.Combine(outDir, "06_videos_" + etat + ".png"), delegate { w.Go(5); w.Choix.Charger(demo); });
+                    Snap(w, Path.Combine(outDir, "06_videos_" + etat + ".png"), delegate { w.Go(WizardForm.StepVideos); w.Choix.Charger(demo); });
                 }
 
             // — 13–14, 30–34. Fenêtre des boutons : par défaut, agrandie, portable lu,

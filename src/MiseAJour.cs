@@ -119,8 +119,8 @@ internal static class MiseAJour
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
         req.Timeout = timeoutMs;
         req.ReadWriteTimeout = timeoutMs;
-        req.UserAgent = "BrateLor/1.0.6";
-        req.Headers["X-BrateLor-Version"] = "1.0.6";
+        req.UserAgent = "BrateLor/" + AppVersion.Current;
+        req.Headers["X-BrateLor-Version"] = AppVersion.Current;
         using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
         using (Stream s = resp.GetResponseStream())
         using (MemoryStream ms = new MemoryStream())
@@ -144,9 +144,9 @@ internal static class MiseAJour
         {
             string pending = Installation.ReadState("pending.txt");
             if (pending != null && Launcher.VerifyStaged(pending)) { VersionPrete = pending; Etat = "Version " + pending + " prête : elle s’installera au prochain démarrage."; return "deja_prete"; }
-            byte[] body = Download(server.TrimEnd('/') + "/docface/stable.json?v=1.0.6", 15000);
+            byte[] body = Download(server.TrimEnd('/') + "/docface/stable.json?v=" + AppVersion.Current, 15000);
             Manifest m = Manifest.Parse(Encoding.UTF8.GetString(body));
-            string decision = Check(m, server, "1.0.6", Launcher.Bad());
+            string decision = Check(m, server, AppVersion.Current, Launcher.Bad());
             if (decision == "a_jour") { Etat = "BrateLor est à jour."; return decision; }
             if (decision != null) { Etat = "Vérification impossible (" + decision + ")."; return decision; }
             Etat = "Téléchargement de la version " + m.Version + "…";
@@ -170,7 +170,7 @@ internal static class MiseAJour
             while (true)
             {
                 string r = CheckOnce(server);
-                PortableLog.Write("-", "update_check", "result=" + r + " version=1.0.6");
+                PortableLog.Write("-", "update_check", "result=" + r + " version=" + AppVersion.Current);
                 _now.WaitOne(TimeSpan.FromHours(6));
             }
         });
@@ -238,7 +238,7 @@ internal static class InstallApi
     {
         Dictionary<string, object> b = new Dictionary<string, object>();
         b["email"] = email; b["code"] = code; b["nom_poste"] = NomPoste();
-        b["logiciel"] = Logiciel.Id; b["version"] = "1.0.6";
+        b["logiciel"] = Logiciel.Id; b["version"] = AppVersion.Current;
         if (!String.IsNullOrEmpty(login)) { b["login"] = login; }
         return Call("POST", "installation/poste", null, b);
     }

@@ -107,7 +107,7 @@ internal sealed class PosteForm : Form
     void AfficherMaj()
     {
         string etat = MiseAJour.Etat ?? string.Empty;
-        string txt = "Version installée : 1.0.6" + (etat.Length > 0 ? "\r\n" + etat : string.Empty);
+        string txt = "Version installée : " + AppVersion.Current + (etat.Length > 0 ? "\r\n" + etat : string.Empty);
         if (_maj.Text != txt) _maj.Text = txt;
     }
 

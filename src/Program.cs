@@ -46,7 +46,7 @@ internal static class Program
                 if (PosteConfig.Current == null || !PosteConfig.Current.AssistantTermine || !SecretStore.HasToken())
                 {
                     bool ok;
-                    try { ok = WizardForm.Run(null, 0); }
+                    try { ok = WizardForm.Run(null, WizardForm.StepBienvenue); }
                     catch (Exception ex) { ErreurGlobale.Journaliser(ex, "assistant"); ok = false; }
                     ErreurGlobale.Rebrancher();
                     if (!ok) return 0;

@@ -84,7 +84,7 @@ internal sealed class ReglagesForm : Form
     void AfficherMaj()
     {
         string etat = string.IsNullOrEmpty(MiseAJour.Etat) ? string.Empty : MiseAJour.Etat;
-        string txt = "Version installée : 1.0.6" + (etat.Length > 0 ? "\r\n" + etat : string.Empty);
+        string txt = "Version installée : " + AppVersion.Current + (etat.Length > 0 ? "\r\n" + etat : string.Empty);
         if (_maj.Text != txt) _maj.Text = txt;
     }
 

@@ -14,7 +14,7 @@ internal sealed class SetupForm : Form
     {
         Marque.Iconiser(this);
         Dpi.Suivre(this);
-        Dialogue.Preparer(this, "Installation", "DocFace 1.0.6 s’installe sur ce compte Windows.", 480, 200);
+        Dialogue.Preparer(this, "Installation", "DocFace " + AppVersion.Current + " s’installe sur ce compte Windows.", 480, 200);
 
         Carte c = Dialogue.NouvelleCarte(this, 16, 80, 448, 104);
         _etat = Dialogue.Texte(c, string.Empty, 16, 14, 416, 24, 10f, true, Style2.Name);

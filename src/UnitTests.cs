@@ -306,9 +306,9 @@ static class UnitTests
         File.Delete(Path.Combine(dir, "portable_re.xml"));
 
         // L'assistant et les réglages n'offrent plus que deux zones.
-        using (WizardForm w = new WizardForm(0, true))
+        using (WizardForm w = new WizardForm(WizardForm.StepBienvenue, true))
         {
-            w.Go(3);
+            w.Go(WizardForm.StepZones);
             int nDef = 0; bool nomVu = false;
             foreach (Control c in Tous(w))
             {
@@ -559,12 +559,12 @@ static class UnitTests
         {
             Installation.Install(src, false);
             string root = Installation.Root();
-            T("programme copié dans app-1.0.6", File.Exists(Path.Combine(Installation.AppDir("1.0.6"), "DocFace.exe")));
+            T("programme copié dans app-1.0.6", File.Exists(Path.Combine(Installation.AppDir(AppVersion.Current), "DocFace.exe")));
             T("lanceur copié", File.Exists(Path.Combine(root, "DocFace.exe")));
-            T("current.txt = version installée", Installation.ReadState("current.txt") == "1.0.6");
-            T("script OCR extrait", File.Exists(Path.Combine(Installation.AppDir("1.0.6"), "ocr_stdin.ps1")));
+            T("current.txt = version installée", Installation.ReadState("current.txt") == AppVersion.Current);
+            T("script OCR extrait", File.Exists(Path.Combine(Installation.AppDir(AppVersion.Current), "ocr_stdin.ps1")));
             T("dossier de données créé", Directory.Exists(Installation.DataDir()));
-            T("empreinte enregistrée", Launcher.VerifyStaged("1.0.6"));
+            T("empreinte enregistrée", Launcher.VerifyStaged(AppVersion.Current));
             // réinstallation depuis un thread STA : les données restent, la progression
             // atteint 100 %.
             string reglage = Path.Combine(Installation.DataDir(), "reglage-test.txt");
@@ -573,7 +573,7 @@ static class UnitTests
             Thread t = new Thread(() => { try { Installation.Install(src, false, v => dernier = v); } catch (Exception e) { err = e; } });
             t.SetApartmentState(ApartmentState.STA); t.Start(); t.Join();
             T("réinstallation directe : sans erreur, progression 100 %", err == null && dernier == 100);
-            T("réinstallation directe : réglages conservés", File.Exists(reglage) && Installation.ReadState("current.txt") == "1.0.6");
+            T("réinstallation directe : réglages conservés", File.Exists(reglage) && Installation.ReadState("current.txt") == AppVersion.Current);
         }
         finally
         {
@@ -823,9 +823,9 @@ static class UnitTests
             T("jeton refusé → 401", !InstallApi.SyncMedecins("faux", pc, out msg));
             // mise à jour : téléchargement, vérification, application au démarrage suivant
             Reset();
-            FakeVersion("1.0.6", true);
+            FakeVersion(AppVersion.Current, true);
             Directory.CreateDirectory(Installation.Root());
-            Installation.WriteState("current.txt", "1.0.6");
+            Installation.WriteState("current.txt", AppVersion.Current);
             string server = "http://127.0.0.1:" + port;
             _fakeExe = Encoding.ASCII.GetBytes("MZ fake DocFace 9.9.9 " + new string('z', 3000));
             Manifest m = Signed("9.9.9", "/docface/DocFace-Setup-9.9.9.exe", MiseAJour.Sha256Hex(_fakeExe), _fakeExe.Length);
@@ -835,13 +835,13 @@ static class UnitTests
             T("mise à jour téléchargée et vérifiée", st == "prete" && Installation.ReadState("pending.txt") == "9.9.9");
             StringBuilder log = new StringBuilder();
             string exe = Launcher.Decide(log);
-            T("appliquée au démarrage suivant", exe != null && exe.Contains("app-9.9.9") && Installation.ReadState("previous.txt") == "1.0.6");
+            T("appliquée au démarrage suivant", exe != null && exe.Contains("app-9.9.9") && Installation.ReadState("previous.txt") == AppVersion.Current);
 
             // refus : fichier modifié pendant le téléchargement
             Reset();
-            FakeVersion("1.0.6", true);
+            FakeVersion(AppVersion.Current, true);
             Directory.CreateDirectory(Installation.Root());
-            Installation.WriteState("current.txt", "1.0.6");
+            Installation.WriteState("current.txt", AppVersion.Current);
             MiseAJour.VersionPrete = null;
             _fakeExe[10] ^= 1;            // le fichier servi ne correspond plus au manifeste signé
             st = MiseAJour.CheckOnce(server);
