@@ -95,15 +95,15 @@ internal static class Captures
             // — 13–14, 30–34. Fenêtre des boutons : par défaut, agrandie, portable lu,
             //    champ vide, portable saisi, portable sélectionné, saisie invalide —
             string[] tous = { "Cataracte", "Glaucome", "DMLA", "Injection intravitréenne", "Décollement postérieur du vitré", "!Chirurgie réfractive" };
-            string[] dir = { "Sécheresse oculaire", "Strabisme de l’enfant", "Myopie", "Kératocône" };
+            string[] etendus = { "Sécheresse oculaire", "Strabisme de l’enfant", "Myopie", "Kératocône" };
             using (BoxForm box = new BoxForm())
             {
-                box.Demo = true; box.DemoRemplir(TelFictif, "zone", tous); box.DemoEtendu(dir);
+                box.Demo = true; box.DemoRemplir(TelFictif, "zone", tous); box.DemoEtendu(etendus);
                 Snap(box, Path.Combine(outDir, "13_fenetre_boutons.png"));
             }
             using (BoxForm box = new BoxForm())
             {
-                box.Demo = true; box.DemoRemplir(TelFictif, "zone", tous); box.DemoEtendu(dir);
+                box.Demo = true; box.DemoRemplir(TelFictif, "zone", tous); box.DemoEtendu(etendus);
                 box.Agrandir(true);
                 Snap(box, Path.Combine(outDir, "14_fenetre_2_boutons.png"));
             }
@@ -197,14 +197,14 @@ internal static class Captures
                 Fen.Taille = pct / 100f;
                 using (BoxForm box = new BoxForm())
                 {
-                    box.Demo = true; box.DemoRemplir(TelFictif, "zone", tous); box.DemoEtendu(dir);
+                    box.Demo = true; box.DemoRemplir(TelFictif, "zone", tous); box.DemoEtendu(etendus);
                     Snap(box, Path.Combine(outDir, "20_taille_" + pct.ToString("000") + ".png"));
                 }
             }
             Fen.Taille = 1.40f;
             using (BoxForm box = new BoxForm())
             {
-                box.Demo = true; box.DemoRemplir(TelFictif, "zone", tous); box.DemoEtendu(dir);
+                box.Demo = true; box.DemoRemplir(TelFictif, "zone", tous); box.DemoEtendu(etendus);
                 box.Agrandir(true);
                 Snap(box, Path.Combine(outDir, "21_taille_140_agrandie.png"));
             }

@@ -211,8 +211,8 @@ internal static class InstallApi
 
     internal static ApiResult Call(string method, string path, string token, Dictionary<string, object> body)
     {
-        int http; string resp, ct;
-        bool transport = BrateLorClient.Request(method, Server() + "/api/" + path, token, body == null ? null : Json.Serialize(body), out http, out resp, out ct);
+        int http; string resp, failure;
+        bool transport = BrateLorClient.Request(method, Server() + "/api/" + path, token, body == null ? null : Json.Serialize(body), out http, out resp, out failure);
         ApiResult r = new ApiResult();
         r.Http = http;
         r.Data = BrateLorClient.AsDict(resp);
@@ -361,8 +361,6 @@ internal static class Textes
     internal static string CodeNettoye(string c) { return Regex.Replace(c ?? String.Empty, @"\s+", String.Empty); }
     internal static bool CodeValide(string c) { return Regex.IsMatch(CodeNettoye(c), @"^\d{6}$"); }
     internal static bool LoginValide(string l) { return String.IsNullOrEmpty(l) || Regex.IsMatch(l.Trim().ToLowerInvariant(), @"^[a-z0-9][a-z0-9._\-]{0,31}$"); }
-
-    private static Dictionary<string, int> dl;
 }
 internal sealed class FenetreLogiciel
 {
@@ -403,7 +401,7 @@ internal static class LogicielsConnus
             if (w.Rect.Width < 500 || w.Rect.Height < 300) { continue; }
             string proc = WinList.ProcName(w.Pid);
             if (String.IsNullOrEmpty(proc) || vus.Contains(proc)) { continue; }
-            if ((uint)w.Pid == (uint)Process.GetCurrentProcess().Id) { continue; }
+            if (w.Pid == (uint)Process.GetCurrentProcess().Id) { continue; }
             if (Regex.IsMatch(proc, @"^(explorer|BrateLor.*|OplusButtons|ApplicationFrameHost|TextInputHost|SearchHost|ShellExperienceHost)$", RegexOptions.IgnoreCase)) { continue; }
             vus.Add(proc);
             ProfilLogiciel prof = ProfilsLogiciel.ParProcessus(proc);

@@ -29,8 +29,8 @@ internal static class MobileOcr
 
     public static string Extract(string raw)
     {
-        bool prudent;
-        return Extract(raw, out prudent);
+        bool clean;
+        return Extract(raw, out clean);
     }
 
     /// <summary>

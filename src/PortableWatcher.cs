@@ -172,7 +172,7 @@ internal static class PixelSig
             for (int y = 0; y < 8; y++)
                 for (int x = 0; x < 8; x++)
                 {
-                    if (lum[y * 9 + x] < lum[y * 9 + x + 1]) bits |= (((ulong)1) << b);
+                    if (lum[y * 9 + x] < lum[y * 9 + x + 1]) bits |= 1UL << b;
                     b++;
                 }
             foreach (int v in lum) sum += v;
@@ -503,7 +503,6 @@ internal sealed class PortableRead
     public int Attempt;
     public long Ms;
     public string Wake = "poll";
-    public PortableRead() { }
 }
 
 // Lecteur de fond : surveille la zone du portable du medecin connecte et publie

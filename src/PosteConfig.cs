@@ -7,8 +7,6 @@ using System.Xml;
 /// <summary>Un médecin du poste : sa clé, son identité, son état d'abonnement.</summary>
 sealed class MedecinPoste
 {
-    public MedecinPoste() { }
-
     public string Id = string.Empty;
     public string Nom = string.Empty;
     public string Prenom = string.Empty;
@@ -37,8 +35,6 @@ sealed class MedecinPoste
 
 sealed class PosteConfig
 {
-    public PosteConfig() { }
-
     public const string DefaultServer = "https://portail.example";
     public string Server = PosteConfig.DefaultServer;
     public string PosteId = string.Empty;

@@ -44,10 +44,10 @@ internal sealed class ReglagesForm : Form
         y += 88;
 
         // Mise à jour (client installé uniquement).
-        var c6 = Dialogue.NouvelleCarte(this, 16, y, CW, CH);
-        Dialogue.Texte(c6, "Mise à jour", 16, 10, 280, 22, 10F, true, Style2.Name);
-        _maj = Dialogue.Texte(c6, "", 16, 34, 280, 36, 9F, false, Style2.Line);
-        Button bMaj = Dialogue.Bouton(c6, "Rechercher une mise à jour", 312, 23, BW, false);
+        var cMaj = Dialogue.NouvelleCarte(this, 16, y, CW, CH);
+        Dialogue.Texte(cMaj, "Mise à jour", 16, 10, 280, 22, 10F, true, Style2.Name);
+        _maj = Dialogue.Texte(cMaj, "", 16, 34, 280, 36, 9F, false, Style2.Line);
+        Button bMaj = Dialogue.Bouton(cMaj, "Rechercher une mise à jour", 312, 23, BW, false);
         bMaj.Click += delegate { OnMaj(); };
         y += 94;
 

@@ -58,10 +58,10 @@ internal sealed class SettingsForm : Form
         ClientSize = new Size(ClientSize.Width, ClientSize.Height + banH);
         foreach (var kv in anchors) kv.Key.Anchor = kv.Value;
         BackColor = Style2.Fond;
-        var md = new Bandeau("Affichage des boutons", "Glissez les vidéos de la liste vers les emplacements · 6 en direct, 10 en vue agrandie");
-        md.Bounds = new Rectangle(0, 0, ClientSize.Width, banH);
-        md.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-        Controls.Add(md);
+        var bandeau = new Bandeau("Affichage des boutons", "Glissez les vidéos de la liste vers les emplacements · 6 en direct, 10 en vue agrandie");
+        bandeau.Bounds = new Rectangle(0, 0, ClientSize.Width, banH);
+        bandeau.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+        Controls.Add(bandeau);
         foreach (Control c in Controls)
         {
             var b = c as Button;

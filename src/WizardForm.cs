@@ -79,7 +79,7 @@ internal sealed class WizardForm : Form
         Ouverts++;
         try
         {
-        ErreurGlobale.Rebrancher();
+            ErreurGlobale.Rebrancher();
             using (WizardForm w = new WizardForm(startStep))
             {
                 // À la fermeture : arrêter le rafraîchissement et clore l'aperçue restée ouverte.
@@ -503,20 +503,20 @@ internal sealed class WizardForm : Form
     {
         int wBouton = 120;
         int w = 708 - wBouton - 24;
-        Label l1 = new Label();
-        l1.Text = consigne;
-        l1.Font = Dpi.Font("Segoe UI", 10f);
-        l1.ForeColor = Style2.Name;
-        l1.Location = new Point(0, Dpi.S(y));
-        l1.Size = new Size(Dpi.S(w), Dpi.S(44));
-        _zones.Controls.Add(l1);
-        Label l2 = new Label();
-        l2.Text = definie ? "✓ définie" : "à définir";
-        l2.Font = Dpi.Font("Segoe UI", 9f);
-        l2.ForeColor = definie ? Style2.StatusFg : Ui.Muted;
-        l2.Location = new Point(0, Dpi.S(y + 44));
-        l2.Size = new Size(Dpi.S(w), Dpi.S(20));
-        _zones.Controls.Add(l2);
+        Label libelle = new Label();
+        libelle.Text = consigne;
+        libelle.Font = Dpi.Font("Segoe UI", 10f);
+        libelle.ForeColor = Style2.Name;
+        libelle.Location = new Point(0, Dpi.S(y));
+        libelle.Size = new Size(Dpi.S(w), Dpi.S(44));
+        _zones.Controls.Add(libelle);
+        Label etat = new Label();
+        etat.Text = definie ? "✓ définie" : "à définir";
+        etat.Font = Dpi.Font("Segoe UI", 9f);
+        etat.ForeColor = definie ? Style2.StatusFg : Ui.Muted;
+        etat.Location = new Point(0, Dpi.S(y + 44));
+        etat.Size = new Size(Dpi.S(w), Dpi.S(20));
+        _zones.Controls.Add(etat);
         Button b = new Button();
         b.Text = "Définir…";
         b.Location = new Point(Dpi.S(708 - wBouton), Dpi.S(y + 14));

@@ -59,14 +59,14 @@ internal sealed class ZonesForm : Form
 
         etat = Dialogue.Texte(card, string.Empty, 16, by + 6, x - 24, 20, 9F, false, Style2.StatusFg);
         etat.AutoEllipsis = true;
-        Button b1 = Dialogue.Bouton(card, "Définir…", x, by, bw, true);
+        Button definirB = Dialogue.Bouton(card, "Définir…", x, by, bw, true);
         voirB = Dialogue.Bouton(card, "Voir la zone", x + bw + 8, by, bw, false);
         reinitB = Dialogue.Bouton(card, "Réinitialiser", x + 2 * (bw + 8), by, bw, false);
 
         voirB.Click += delegate { voir(); };
-        b1.Click += delegate { redefinir(); };
+        definirB.Click += delegate { redefinir(); };
         reinitB.Click += delegate { reinit(); };
-        _lastDef = b1;
+        _lastDef = definirB;
     }
 
     bool LoginOk()
