@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 /// <summary>Identité du produit (version et nom).</summary>
 internal static class AppVersion
 {

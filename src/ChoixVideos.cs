@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 internal sealed class GearHit : TitleHit
 {
 	public GearHit()

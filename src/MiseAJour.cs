@@ -10,7 +10,6 @@ using System.Web.Script.Serialization;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Windows.Forms;
 

@@ -1,6 +1,3 @@
-using System.Media;
-using System.Windows.Forms;
-
 /// <summary>Surveillance partagée du portable.</summary>
 internal static class PortableRuntime
 {

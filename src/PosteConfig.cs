@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using System.Xml;
 
 /// <summary>Un médecin du poste : sa clé, son identité, son état d'abonnement.</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Windows.Forms;
 
 /// <summary>Fenêtre de premier niveau.</summary>
 internal struct WinInfo
