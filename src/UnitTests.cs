@@ -342,11 +342,9 @@ static class UnitTests
         T("1.0.0 < 1.0.1", Versions.Compare("1.0.0", "1.0.1") < 0);
         T("1.10.0 > 1.9.9", Versions.Compare("1.10.0", "1.9.9") > 0);
         T("2.0.0 == 2.0.0", Versions.Compare("2.0.0", "2.0.0") == 0);
-        T("", true);
         // Filet : une exception de fond est absorbée (le processus ne se ferme pas).
         { int n = 0; ErreurGlobale.Proteger("test", () => { n++; throw new InvalidOperationException("test"); }); T("erreur de fond absorbée (sans boîte)", n == 1); }
         ErreurGlobale.Rebrancher(); ErreurGlobale.Rebrancher();
-        T("", true);
         // L'aperçu des réglages ne remplace pas le lecteur d'écran.
         PortableWatcher avant = PortableRuntime.Watcher;
         using (BoxForm f = new BoxForm()) { f.Demo = true; }
