@@ -424,8 +424,9 @@ internal sealed class ZoneHighlight : System.Windows.Forms.Form
         int pad = Dpi.S(6), capH = Dpi.S(26);
         Rectangle vs = System.Windows.Forms.SystemInformation.VirtualScreen;
         Rectangle box = Rectangle.Inflate(zone, pad, pad);
-        int capW = Math.Max(Dpi.S(160), System.Windows.Forms.TextRenderer.MeasureText(
-            caption, Dpi.Font("Segoe UI", 10f, FontStyle.Bold)).Width + Dpi.S(20));
+        int capW;
+        using (Font mesure = Dpi.Font("Segoe UI", 10f, FontStyle.Bold))
+            capW = Math.Max(Dpi.S(160), System.Windows.Forms.TextRenderer.MeasureText(caption, mesure).Width + Dpi.S(20));
         // Pastille au-dessus du cadre quand la place existe, sinon en dessous.
         bool above = box.Top - capH >= vs.Top;
         Rectangle whole = Rectangle.Union(box, new Rectangle(box.X,

@@ -241,7 +241,7 @@ internal static class Captures
         using (Font fh = new Font("Segoe UI", 10F, FontStyle.Bold))
         {
             g.Clear(Color.FromArgb(240, 242, 245));
-            g.FillRectangle(new SolidBrush(Color.FromArgb(70, 86, 110)), 0, 0, w, Dpi.S(30));
+            using (SolidBrush bandeau = new SolidBrush(Color.FromArgb(70, 86, 110))) g.FillRectangle(bandeau, 0, 0, w, Dpi.S(30));
             TextRenderer.DrawText(g, "Logiciel de consultation (exemple)", fb, new Point(Dpi.S(10), Dpi.S(6)), Color.White);
             Rectangle f = new Rectangle(Dpi.S(24), Dpi.S(60), Dpi.S(520), Dpi.S(190));
             g.FillRectangle(Brushes.White, f);

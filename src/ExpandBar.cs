@@ -14,6 +14,7 @@ internal sealed class ExpandBar : System.Windows.Forms.Control {
         get { return _ouvert; }
         set { _ouvert = value; AccessibleName = value ? "Réduire" : "Agrandir"; _tip.SetToolTip(this, AccessibleName); Invalidate(); }
     }
+    protected override void Dispose(bool disposing) { if (disposing) _tip.Dispose(); base.Dispose(disposing); }
     protected override void OnMouseEnter(System.EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
     protected override void OnMouseLeave(System.EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
 
